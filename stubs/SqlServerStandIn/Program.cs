@@ -271,7 +271,7 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            catch (Exception e) when (e is MySqlException || e is NotSupportedException)
+            catch (Exception e)
             {
                 tokens.Error(e is MySqlException m ? m.Number : 50000, e.Message);
                 tokens.Done(DoneError, 0, 0);

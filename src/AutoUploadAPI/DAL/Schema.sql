@@ -24,24 +24,7 @@ CREATE TABLE IF NOT EXISTS leads (
   created_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP
 );
 
-CREATE TABLE IF NOT EXISTS rejected_leads (
-  id INT AUTO_INCREMENT PRIMARY KEY,
-  serviceId VARCHAR(255),
-  name VARCHAR(255),
-  phone_number VARCHAR(255),
-  email_id VARCHAR(255),
-  lead_score VARCHAR(255),
-  unique_id VARCHAR(255),
-  age VARCHAR(255),
-  occupation VARCHAR(255),
-  education VARCHAR(255),
-  marital_status VARCHAR(255),
-  household_income VARCHAR(255),
-  unique_request_id VARCHAR(255),
-  delay_interval_in_minutes VARCHAR(255),
-  channelcode VARCHAR(255),
-  created_at TIMESTAMP DEFAULT CURRENT_TIMESTAMP
-);
+CREATE TABLE IF NOT EXISTS rejected_leads LIKE leads;
 
 DELIMITER //
 CREATE OR REPLACE PROCEDURE MAX_LEADIMPORT_UTILITY(
