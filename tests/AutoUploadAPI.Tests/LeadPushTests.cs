@@ -86,6 +86,7 @@ namespace AutoUploadAPI.Tests
         [Theory]
         [InlineData("987654321", "lead@example.com", "Invalid Phone Number : 987654321, Lead Rejected!")]
         [InlineData("9876543210", "", "Please provide mandatory parameters i.e. phone,name,score,email,uniqueid.\tLead Rejected")]
+        [InlineData("9876543210", null, "Please provide mandatory parameters i.e. phone,name,score,email,uniqueid.\tLead Rejected")]
         public void RejectedLeadIsStoredAndAnswersFailed(string phone, string email, string description)
         {
             var lead = Lead(phone: phone, email: email);

@@ -78,9 +78,9 @@ namespace AutoUploadAPI.Controllers
 
                 strLog += String.Format("{0:hh:mm:ss:fff tt}[{1}]", DateTime.Now, uniqueidstr) + String.Format("\tAPI Parameters : {0}\r\n", keyparms.ToString());
 
-                // A null phone_number throws here and ends in the catch as Error. Fields that are
-                // null, not empty, pass these == "" checks.
-                if (leadRequestModel.phone_number.Length < 10 || leadRequestModel.name == "" || leadRequestModel.lead_score == "" || leadRequestModel.unique_id == "" || leadRequestModel.email_id == "")
+                // A null phone_number throws here and ends in the catch as Error. The other mandatory
+                // fields are rejected when null or empty.
+                if (leadRequestModel.phone_number.Length < 10 || string.IsNullOrEmpty(leadRequestModel.name) || string.IsNullOrEmpty(leadRequestModel.lead_score) || string.IsNullOrEmpty(leadRequestModel.unique_id) || string.IsNullOrEmpty(leadRequestModel.email_id))
                 {
                     strLog += String.Format("{0:hh:mm:ss:fff tt}[{1}]", DateTime.Now, uniqueidstr) + String.Format("\tInvalid Phone Number : {0}, Lead Rejected! \r\n", leadRequestModel.phone_number);
                     string sq = "EXEC max_insert_rejected_lead " + keyparmNames;
