@@ -7,8 +7,8 @@ public class Writelog
 {
 
     /// <summary>
-    /// Synchronized locks on the type, but it only guards scheduling; the write itself runs later
-    /// on a timer thread, so writes from several requests are not serialized by this lock.
+    /// Synchronized locks on the type while the write is scheduled; the write itself runs later
+    /// on a timer thread and takes the same lock, so writes from several requests are serialized.
     /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     public static void WriteError(string errorMessage, int logPrint = 0, string LogFileName = "ProxyAPI", string LogPathSuffix = "")
@@ -21,6 +21,7 @@ public class Writelog
             // any file I/O happens.
             timer = new Timer(obj =>
             {
+                lock (typeof(Writelog))
                 try
                 {
                     var time = String.Format("{0:ddMMyyyy}", DateTime.Now);
