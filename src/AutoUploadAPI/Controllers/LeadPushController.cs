@@ -76,7 +76,7 @@ namespace AutoUploadAPI.Controllers
                 keyparms = keyparms.TrimEnd(',');
                 var keyparmNames = keyParmNames.ToString().TrimEnd(',');
 
-                strLog += String.Format("{0:hh:mm:ss:fff tt}[{1}]", DateTime.Now, uniqueidstr) + String.Format("\tAPI Parameters : {0}\r\n", keyparms.ToString());
+                strLog += String.Format("{0:hh:mm:ss:fff tt}[{1}]", DateTime.Now, uniqueidstr) + String.Format("\tAPI Parameters : {0}\r\n", keyparms);
 
                 // A null phone_number throws here and ends in the catch as Error. The other mandatory
                 // fields are rejected when null or empty.
@@ -108,7 +108,7 @@ namespace AutoUploadAPI.Controllers
                     {
                         strLog += String.Format("{0:hh:mm:ss:fff tt}[{1}]", DateTime.Now, uniqueidstr) + String.Format("\tAn error has occured,no rejected Lead Inserted : {0} \r\n", id);
                         leadResponseModel.status = "Error";
-                        leadResponseModel.description = string.Format("An error has occured.");
+                        leadResponseModel.description = "An error has occured.";
                         strResponse = JsonConvert.SerializeObject(leadResponseModel, Formatting.Indented);
                     }
                 }
@@ -128,7 +128,7 @@ namespace AutoUploadAPI.Controllers
                     {
                         strLog += String.Format("{0:hh:mm:ss:fff tt}[{1}]", DateTime.Now, uniqueidstr) + String.Format("\tNo Lead Inserted or Updated : {0} \r\n", id);
                         leadResponseModel.status = "Error";
-                        leadResponseModel.description = string.Format("An error has occured.");
+                        leadResponseModel.description = "An error has occured.";
                         strResponse = JsonConvert.SerializeObject(leadResponseModel, Formatting.Indented);
                     }
                 }
